@@ -782,6 +782,8 @@ namespace TestGirlTTS
                 }
                 top+=h+6;
             }
+            // The status line sits at the bottom of the hub panel, below the tiles.
+            GUI.Label(new Rect(panel.x+12,panel.yMax-34,panel.width-24,26),status,statusStyle);
             DrawCanvasPopouts(p);
         }
 

@@ -1,0 +1,81 @@
+using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// The engine stand-in is one player per process, so the tests take turns.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TestGirlTTS.Tests
+{
+    /// <summary>
+    /// The example's scene for one test, with a HOME and a temporary folder of its own; its frames run unpaced.
+    /// </summary>
+    internal sealed class Player : IDisposable
+    {
+        public readonly string Home;
+        public readonly ExampleScene Scene;
+
+        public Player(string home = null, bool start = true)
+        {
+            Home = home ?? Directory.CreateTempSubdirectory("testgirl-").FullName;
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(Home, "tmp")).FullName);
+            Scene = ExampleScene.Build();
+            Scene.Paced = false;
+            if (start) Start();
+        }
+
+        public void Start()
+        {
+            Scene.Start();
+            Scene.Frames(0f);
+        }
+
+        public void Do(string command) => Scene.Run(command);
+
+        public GUIDrawing Control(string text, int index = 0) => GUI.drawnControls.Where(control => control.text == text).ElementAt(index);
+
+        public void Click(string text, int index = 0) => Do(At("click", Control(text, index).rect.center));
+
+        public static string At(string command, Vector2 point) => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", command, point.x, point.y);
+
+        public string[] Texts(string kind) => GUI.drawnControls.Where(control => control.kind == kind).Select(control => control.text).ToArray();
+
+        /// <summary>
+        /// The status line at the bottom of the hub.
+        /// </summary>
+        public string Status => GUI.drawnControls.Single(control => control.kind == "Label" && control.rect.y == Screen.height - 46).text;
+
+        public bool Until(Func<bool> condition, double seconds = 30)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (clock.Elapsed.TotalSeconds > seconds) return false;
+                Scene.Frames(0f);
+                Thread.Sleep(1);
+            }
+            return true;
+        }
+
+        public float Mouth(string character) =>
+            new[] { 0, 1, 2, 3, 4 }.Sum(index => ExampleScene.Face(character).GetBlendShapeWeight(index));
+
+        /// <summary>
+        /// A private static rule of the reader.
+        /// </summary>
+        public static object Rule(string name, params object[] arguments) =>
+            typeof(WindowsTtsReader).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, arguments);
+
+        public void Dispose()
+        {
+            if (!Scene.HasQuit) Do("quit");
+        }
+    }
+}
