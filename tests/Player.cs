@@ -18,12 +18,23 @@ namespace TestGirlTTS.Tests
     /// </summary>
     internal sealed class Player : IDisposable
     {
+        private static readonly string TempRoot = Path.GetTempPath();
         public readonly string Home;
         public readonly ExampleScene Scene;
 
+        /// <summary>
+        /// The stand-ins' powershell.exe goes on PATH, as the start command puts it.
+        /// </summary>
+        static Player()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "TestGirlTTS.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "PowerShell", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        }
+
         public Player(string home = null, bool start = true)
         {
-            Home = home ?? Directory.CreateTempSubdirectory("testgirl-").FullName;
+            Home = home ?? Directory.CreateDirectory(Path.Combine(TempRoot, "testgirl-" + Guid.NewGuid().ToString("N"))).FullName;
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(Home, "tmp")).FullName);
             Scene = ExampleScene.Build();
@@ -38,6 +49,29 @@ namespace TestGirlTTS.Tests
         }
 
         public void Do(string command) => Scene.Run(command);
+
+        public WindowsTtsReader Reader => Scene.Host.GetComponent<WindowsTtsReader>();
+
+        public string[] BlockFiles => Directory.GetFiles(Path.Combine(Home, "tmp", "TestGirlTTS"), "entourage-tts-*");
+
+        /// <summary>
+        /// Expands the tile, gives it the voice and points it at a new text file in HOME, then lets the watcher take
+        /// the file's length as its start.
+        /// </summary>
+        public string ReadAloud(string tile, string voice)
+        {
+            string path = Path.Combine(Home, tile + ".txt");
+            File.WriteAllText(path, "Already here. ");
+            Click(tile);
+            Click(GUI.drawnControls.Where(control => control.text.EndsWith("  ▾")).ElementAt(1).text);
+            Click(voice);
+            if (Texts("Toggle").Contains("[ ] Text file")) Click("[ ] Text file");
+            Do(At("click", GUI.drawnControls.Last(control => control.kind == "TextField").rect.center));
+            Do("backspace 80");
+            Do("type " + path);
+            Do("wait 1");
+            return path;
+        }
 
         public GUIDrawing Control(string text, int index = 0) => GUI.drawnControls.Where(control => control.text == text).ElementAt(index);
 
