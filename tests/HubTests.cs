@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -116,6 +119,47 @@ namespace TestGirlTTS.Tests
             player.Do("copy   019f-new-id \t");
             player.Click("Paste");
             Assert.Equal("019f-new-id", player.Texts("TextField").Last());
+        }
+
+        [Fact]
+        public void BrowsePicksTheTextFileInTheDialogAndACancelledDialogChangesNothing()
+        {
+            using var player = new Player();
+            string picked = Path.Combine(player.Home, "picked.txt");
+            File.WriteAllText(picked, string.Empty);
+            player.Click("Mia");
+            string before = player.Texts("TextField").Last();
+            var answer = Dialog("key Escape");
+            player.Click("Browse");
+            answer.Wait();
+            Assert.Equal(before, player.Texts("TextField").Last());
+            answer = Dialog("key ctrl+a", "type /", "sleep 0.5", "type --delay 30 " + picked.Substring(1), "key Return");
+            player.Click("Browse");
+            answer.Wait();
+            Assert.Equal(picked, player.Texts("TextField").Last());
+        }
+
+        /// <summary>
+        /// Answers the file dialog as the user would once it shows on the X display. Keys sent before it takes input
+        /// are lost, so they go again until it closes; one that never does is closed, failing the test.
+        /// </summary>
+        private static Task Dialog(params string[] keys) => Task.Run(() =>
+        {
+            Xdotool("search --sync --onlyvisible --class zenity");
+            for (int attempt = 0; attempt < 10; attempt++)
+            {
+                Thread.Sleep(500);
+                if (Xdotool("search --onlyvisible --class zenity windowfocus --sync") != 0) return;
+                foreach (string key in keys) Xdotool(key);
+            }
+            Process.Start("pkill", "-f \"zenity --file-selection\"").WaitForExit();
+        });
+
+        private static int Xdotool(string arguments)
+        {
+            using var process = Process.Start("xdotool", arguments);
+            process.WaitForExit();
+            return process.ExitCode;
         }
 
         [Fact]
