@@ -1473,7 +1473,7 @@ namespace TestGirlTTS
             {
                 var block = speechQueue.Dequeue();
                 activeRenderBlock = block;
-                yield return StartCoroutine(RenderSpeech(block));
+                yield return RenderSpeech(block);
                 activeRenderBlock = null;
                 // A block skipped during synthesis, or one whose synthesis failed (null Stem), is
                 // removed from TotalBlocks. This lowers CanStartResponse's threshold. Example: 3
@@ -1548,13 +1548,13 @@ namespace TestGirlTTS
             if (selectedVoice.IsKokoro)
             {
                 synthesisUsingKokoro=true;
-                yield return StartCoroutine(GenerateKokoroSpeech(textPath, wavePath, visemePath, errorPath, donePath, selectedVoice.EngineName));
+                yield return GenerateKokoroSpeech(textPath, wavePath, visemePath, errorPath, donePath, selectedVoice.EngineName);
             }
 
             if (!selectedVoice.IsKokoro)
             {
                 synthesisUsingKokoro=false;
-                yield return StartCoroutine(GenerateWindowsSpeech(textPath, wavePath, visemePath, errorPath, selectedVoice.EngineName, block.Pitch));
+                yield return GenerateWindowsSpeech(textPath, wavePath, visemePath, errorPath, selectedVoice.EngineName, block.Pitch);
             }
 
             // Success needs both the WAV and the viseme file. Otherwise the first line of the

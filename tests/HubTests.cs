@@ -122,7 +122,7 @@ namespace TestGirlTTS.Tests
         }
 
         [Fact]
-        public void BrowsePicksTheTextFileInTheDialogAndACancelledDialogChangesNothing()
+        public async Task BrowsePicksTheTextFileInTheDialogAndACancelledDialogChangesNothing()
         {
             using var player = new Player();
             string picked = Path.Combine(player.Home, "picked.txt");
@@ -131,11 +131,11 @@ namespace TestGirlTTS.Tests
             string before = player.Texts("TextField").Last();
             var answer = Dialog("key Escape");
             player.Click("Browse");
-            answer.Wait();
+            await answer;
             Assert.Equal(before, player.Texts("TextField").Last());
             answer = Dialog("key ctrl+a", "type /", "sleep 0.5", "type --delay 30 " + picked.Substring(1), "key Return");
             player.Click("Browse");
-            answer.Wait();
+            await answer;
             Assert.Equal(picked, player.Texts("TextField").Last());
         }
 
