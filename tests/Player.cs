@@ -19,6 +19,8 @@ namespace TestGirlTTS.Tests
     internal sealed class Player : IDisposable
     {
         private static readonly string TempRoot = Path.GetTempPath();
+        private static readonly TextWriter Out = Console.Out, Error = Console.Error;
+        private readonly StringWriter log = new StringWriter();
         public readonly string Home;
         public readonly ExampleScene Scene;
 
@@ -37,6 +39,8 @@ namespace TestGirlTTS.Tests
             Home = home ?? Directory.CreateDirectory(Path.Combine(TempRoot, "testgirl-" + Guid.NewGuid().ToString("N"))).FullName;
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("TMPDIR", Directory.CreateDirectory(Path.Combine(Home, "tmp")).FullName);
+            Console.SetOut(log);
+            Console.SetError(log);
             Scene = ExampleScene.Build();
             Scene.Paced = false;
             if (start) Start();
@@ -51,6 +55,13 @@ namespace TestGirlTTS.Tests
         public void Do(string command) => Scene.Run(command);
 
         public WindowsTtsReader Reader => Scene.Host.GetComponent<WindowsTtsReader>();
+
+        /// <summary>
+        /// What the scene printed: its log lines, warnings and errors.
+        /// </summary>
+        public string Log => log.ToString();
+
+        public string KokoroReadyFile => Path.Combine(Home, "tmp", "TestGirlTTS", "test-girl-kokoro-" + Environment.ProcessId + ".ready");
 
         public string[] BlockFiles => Directory.GetFiles(Path.Combine(Home, "tmp", "TestGirlTTS"), "entourage-tts-*");
 
@@ -110,6 +121,8 @@ namespace TestGirlTTS.Tests
         public void Dispose()
         {
             if (!Scene.HasQuit) Do("quit");
+            Console.SetOut(Out);
+            Console.SetError(Error);
         }
     }
 }

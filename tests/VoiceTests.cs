@@ -41,8 +41,6 @@ namespace TestGirlTTS.Tests
             }
         }
 
-        private static string ReadyFile(Player player) => Path.Combine(player.Home, "tmp", "TestGirlTTS", "test-girl-kokoro-" + Environment.ProcessId + ".ready");
-
         [Fact]
         public void ANaturalVoiceSpeaksAtTheTilesPitchWithFallbackVisemesAndCleansUp()
         {
@@ -68,13 +66,13 @@ namespace TestGirlTTS.Tests
             File.AppendAllText(path, "This reply is stopped.");
             Assert.True(player.Until(() => player.Status == "Natural voice is generating speech on the CPU…"), player.Status);
             player.Click("Stop");
-            Assert.False(File.Exists(ReadyFile(player)));
+            Assert.False(File.Exists(player.KokoroReadyFile));
             player.Do("wait 0.5");
             Assert.Equal("Stopped.", player.Status);
             Assert.Empty(player.BlockFiles);
             File.AppendAllText(path, " This one is spoken.");
             Assert.True(player.Until(() => player.Reader.IsSpeaking), player.Status);
-            Assert.True(File.Exists(ReadyFile(player)));
+            Assert.True(File.Exists(player.KokoroReadyFile));
         }
 
         [Fact]
