@@ -38,11 +38,13 @@ namespace TestGirlTTS.Tests
         }
 
         [Fact]
-        public void MuteTogglesTheSpeechSource()
+        public void MuteTogglesTheSpeechSourceAndTheLayoutIsSavedSoonAfter()
         {
             using var player = new Player();
             player.Click("♪");
             Assert.True(player.Scene.Host.GetComponent<AudioSource>().mute);
+            player.Do("wait 0.4");
+            Assert.Contains("\\\"muted\\\":true", File.ReadAllText(Path.Combine(player.Home, ".config", "unity3d", "PlayerPrefs.json")));
             player.Click("♪");
             Assert.False(player.Scene.Host.GetComponent<AudioSource>().mute);
         }

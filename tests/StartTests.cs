@@ -21,6 +21,8 @@ namespace TestGirlTTS.Tests
             Assert.Contains("\"name\":\"Mia\"", layout);
             Assert.Equal("Paste text below, then press Read.", player.Status);
             Assert.True(player.Scene.Host.GetComponent<TestGirlPresenceMotion>().enabled);
+            Assert.Contains("CODEX_TTS_WATCHER: started; enabled=True", player.Log);
+            Assert.True(player.Until(() => File.Exists(player.KokoroReadyFile)));
         }
 
         [Fact]

@@ -13,8 +13,7 @@ namespace UnityEngine
 
     public enum HumanBodyBones
     {
-        Hips, Spine, Chest, UpperChest, Neck, Head,
-        LeftUpperArm, LeftLowerArm, LeftHand, RightUpperArm, RightLowerArm, RightHand
+        Chest, UpperChest, Head, LeftUpperArm, LeftLowerArm, LeftHand, RightUpperArm, RightLowerArm, RightHand
     }
 
     public sealed class Camera : Behaviour
