@@ -20,6 +20,7 @@ namespace TestGirlTTS.Tests
     {
         private static readonly string TempRoot = Path.GetTempPath();
         private static readonly TextWriter Out = Console.Out, Error = Console.Error;
+        private static readonly string UserHome = Environment.GetEnvironmentVariable("HOME"), UserTemp = Environment.GetEnvironmentVariable("TMPDIR");
         private readonly StringWriter log = new StringWriter();
         public readonly string Home;
         public readonly ExampleScene Scene;
@@ -123,6 +124,8 @@ namespace TestGirlTTS.Tests
             if (!Scene.HasQuit) Do("quit");
             Console.SetOut(Out);
             Console.SetError(Error);
+            Environment.SetEnvironmentVariable("HOME", UserHome);
+            Environment.SetEnvironmentVariable("TMPDIR", UserTemp);
         }
     }
 }
