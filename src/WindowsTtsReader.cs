@@ -459,8 +459,11 @@ namespace TestGirlTTS
 
         private EntourageTile CreateStageTile(string characterName, string voiceName, string conversationId)
         {
-            // The layer is taken from the tile count at creation time.
-            var tile = new EntourageTile(characterName, voiceName, conversationId) { Layer = 8 + entourageTiles.Count };
+            // The layer is the lowest one from 8 that no tile holds, so a tile added after a
+            // deletion never shares a layer with another.
+            int layer = 8;
+            while (entourageTiles.Exists(item => item.Layer == layer)) layer++;
+            var tile = new EntourageTile(characterName, voiceName, conversationId) { Layer = layer };
             ApplyDefaultInputSource(tile);
             var prefab = Array.Find(additionalCharacterPrefabs ?? Array.Empty<GameObject>(), item => item != null && string.Equals(item.name, characterName, StringComparison.OrdinalIgnoreCase));
             // Callers must handle null. The status line reports the missing prefab.
@@ -577,8 +580,12 @@ namespace TestGirlTTS
         private void DeleteCharacterTile(EntourageTile tile)
         {
             if (tile == null) return;
-            // Speech is stopped first so playback never refers to a destroyed character.
+            // Speech is stopped first so playback never refers to a destroyed character. The
+            // tile's waiting replies are skipped, so none of them plays after it is gone.
             if (activeSpeakerTile == tile) StopSpeech();
+            foreach (var queue in new[] { speechQueue, readySpeechQueue })
+                foreach (var block in queue) if (block.Tile == tile) block.Response.SkipRequested = true;
+            if (activeRenderBlock?.Tile == tile) activeRenderBlock.Response.SkipRequested = true;
             // The host tile is hidden, not destroyed: its character is this component's GameObject
             // and its camera is the scene's main camera.
             if (tile.UsesHostCharacter)
@@ -1408,8 +1415,6 @@ namespace TestGirlTTS
                 .Replace("I’ll", "I will")
                 .Replace("I'm", "eyem")
                 .Replace("I’m", "eyem")
-                .Replace("'", string.Empty)
-                .Replace("’", string.Empty)
                 .Replace("*", string.Empty)
                 .Replace("`", string.Empty)
                 .Replace("_", string.Empty)
@@ -1518,7 +1523,7 @@ namespace TestGirlTTS
                 block.Response.PlaybackStarted = true;
                 block.Response.ReadyBlocks = Mathf.Max(0, block.Response.ReadyBlocks - 1);
                 activePlaybackBlock = block;
-                yield return StartCoroutine(PlaySpeech(block));
+                yield return PlaySpeech(block);
                 // Each block's sidecar files are deleted right after it plays.
                 CleanupSpeechBlock(block);
                 activePlaybackBlock = null;

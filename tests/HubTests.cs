@@ -1,6 +1,8 @@
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -19,6 +21,14 @@ namespace TestGirlTTS.Tests
             Assert.Equal("New Character", player.Texts("TextField").First());
             Assert.Contains("New Character", player.Texts("Label"));
             Assert.NotNull(ExampleScene.Face("Test Girl tile"));
+            // With the middle tile deleted, a new tile's camera still sees its own character alone.
+            player.Click("×", 1);
+            player.Click("+");
+            object Field(object tile, string name) => tile.GetType().GetField(name).GetValue(tile);
+            var tiles = ((IEnumerable)typeof(WindowsTtsReader).GetField("entourageTiles", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(player.Reader))
+                .Cast<object>().Select(tile => (Camera: (Camera)Field(tile, "Camera"), Character: (GameObject)Field(tile, "Character"))).ToArray();
+            Assert.All(tiles, tile => Assert.Equal(new[] { tile.Character },
+                tiles.Select(other => other.Character).Where(character => (tile.Camera.cullingMask & 1 << character.layer) != 0)));
         }
 
         [Fact]

@@ -72,7 +72,7 @@ namespace TestGirlTTS.Tests
                 (List<string>)Player.Rule("SplitSpeechSentences", "He said \"Go.\" Then left. It costs 3.5 dollars? Really! Done"));
             Assert.Equal("eyem sure the Meck cannot go, mech! wheel see. it is fine; they would know. do not.",
                 Player.Rule("ApplyPronunciationRules", "I'm sure the Mech can't go, mech! We’ll see. It's fine; they'd know. DON'T."));
-            Assert.Equal("I will check code in bold, its 1 ok  x", Player.Rule("RemoveCodexApostrophes", "I'll check `code` in **bold**, it's #1 ~ok | _x_"));
+            Assert.Equal("I will check code in bold, it's 1 ok  x", Player.Rule("RemoveCodexApostrophes", "I'll check `code` in **bold**, it's #1 ~ok | _x_"));
             Assert.Equal("Answer here.", Player.Rule("RemoveCodexMemoryCitation", "Answer here.\n<oai-mem-citation>a source</oai-mem-citation> and more"));
         }
 
