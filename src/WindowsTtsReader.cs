@@ -4,12 +4,10 @@ using System.Diagnostics;
 using System.Globalization;
 using System;
 using System.IO;
-using System.IO.Pipes;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.SceneManagement;
 using Debug = UnityEngine.Debug;
 
 namespace TestGirlTTS
@@ -1387,7 +1385,7 @@ namespace TestGirlTTS
         private static string ExtractCodexReply(CodexLogContent[] content)
         {
             if (content == null) return string.Empty;
-            var text=new System.Text.StringBuilder();
+            var text=new StringBuilder();
             foreach (var piece in content)
             {
                 if (piece?.type != "output_text" || string.IsNullOrWhiteSpace(piece.text)) continue;
@@ -2205,7 +2203,7 @@ namespace TestGirlTTS
             panelTexture = CreateSolidTexture(new Color(0.035f,0.040f,0.055f,0.98f));
             dropdownTexture = CreateSolidTexture(new Color(0.025f,0.028f,0.040f,1f));
             panelStyle=new GUIStyle(GUI.skin.box){padding=new RectOffset(10,10,8,8)}; panelStyle.normal.background=panelTexture;
-            dropdownStyle=new GUIStyle(panelStyle){}; dropdownStyle.normal.background=dropdownTexture;
+            dropdownStyle=new GUIStyle(panelStyle); dropdownStyle.normal.background=dropdownTexture;
 
             textStyle=new GUIStyle(GUI.skin.textArea){fontSize=13,wordWrap=true,padding=new RectOffset(7,7,5,5)};
             statusStyle=new GUIStyle(GUI.skin.label){fontSize=11,alignment=TextAnchor.MiddleLeft,wordWrap=true};
