@@ -339,8 +339,8 @@ namespace TestGirlTTS
                 {
                     // Blend-shape weights run 0-100, so the close phase eases from fully open to
                     // fully closed over 40-80 ms.
-                    float normalized = Mathf.SmoothStep(0f, 100f, closeProgress / close);
-                    ApplyBlinkWeight(normalized);
+                    float weight = Mathf.SmoothStep(0f, 100f, closeProgress / close);
+                    ApplyBlinkWeight(weight);
                     closeProgress += Time.deltaTime;
                     yield return null;
                 }
@@ -349,8 +349,8 @@ namespace TestGirlTTS
                 float openProgress = 0f;
                 while (openProgress < open)
                 {
-                    float normalized = Mathf.SmoothStep(100f, 0f, openProgress / open);
-                    ApplyBlinkWeight(normalized);
+                    float weight = Mathf.SmoothStep(100f, 0f, openProgress / open);
+                    ApplyBlinkWeight(weight);
                     openProgress += Time.deltaTime;
                     yield return null;
                 }

@@ -278,23 +278,23 @@ namespace TestGirlTTS
             if (layout == null || layout.version != 1 || layout.tiles == null) return;
             if (speechSource != null) speechSource.mute = layout.muted;
 
-            var hostTail = entourageTiles.Count > 0 ? entourageTiles[0] : null;
+            var hostTile = entourageTiles.Count > 0 ? entourageTiles[0] : null;
             // An empty saved list means every tile was deleted. The host is hidden, because it
             // cannot be destroyed.
             if (layout.tiles.Length == 0)
             {
-                if (hostTail?.Camera != null) hostTail.Camera.enabled = false;
-                if (hostTail?.Character != null)
-                    foreach (var renderer in hostTail.Character.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
+                if (hostTile?.Camera != null) hostTile.Camera.enabled = false;
+                if (hostTile?.Character != null)
+                    foreach (var renderer in hostTile.Character.GetComponentsInChildren<Renderer>(true)) renderer.enabled = false;
                 entourageTiles.Clear();
                 selectedTileIndex = -1;
                 return;
             }
             // The first saved state always goes to the host tile, which keeps the primary camera.
             // Its model is swapped if the saved model differs.
-            ApplyTileState(hostTail, layout.tiles[0]);
-            if (!string.Equals(hostTail.ModelName, layout.tiles[0].modelName, StringComparison.OrdinalIgnoreCase))
-                SetTileCharacter(hostTail, layout.tiles[0].modelName);
+            ApplyTileState(hostTile, layout.tiles[0]);
+            if (!string.Equals(hostTile.ModelName, layout.tiles[0].modelName, StringComparison.OrdinalIgnoreCase))
+                SetTileCharacter(hostTile, layout.tiles[0].modelName);
 
             for (int i = 1; i < layout.tiles.Length; i++)
             {
@@ -408,8 +408,8 @@ namespace TestGirlTTS
         {
             if (Screen.width <= 0 || primaryStageCamera == null) return;
             float hubWidth = Mathf.Clamp(Screen.width * 0.333f, 350f, 520f) + 12f;
-            // The hub width must match DrawSakuraHub's p and DrawCanvasPopouts' canvas start, or
-            // the labels and hit areas drift from the viewports.
+            // The hub width must match DrawSakuraHub's hubWidth and DrawCanvasPopouts' canvas
+            // start, or the labels and hit areas drift from the viewports.
             float canvasStart = Mathf.Clamp01(hubWidth / Screen.width);
             float canvasWidth = 1f - canvasStart;
             if (canvasClearCamera != null) canvasClearCamera.rect = new Rect(canvasStart, 0f, canvasWidth, 1f);
@@ -663,7 +663,7 @@ namespace TestGirlTTS
 
         private void DrawSakuraHub()
         {
-            float p=Mathf.Clamp(Screen.width*0.333f,350f,520f); var panel=new Rect(12,12,p-18,Screen.height-24); GUI.Box(panel,GUIContent.none,panelStyle);
+            float hubWidth=Mathf.Clamp(Screen.width*0.333f,350f,520f); var panel=new Rect(12,12,hubWidth-18,Screen.height-24); GUI.Box(panel,GUIContent.none,panelStyle);
             GUI.Label(new Rect(panel.x+12,panel.y+9,160,24),"ENTOURAGE",titleStyle); if(GUI.Button(new Rect(panel.xMax-126,panel.y+7,26,24),"+",addButtonStyle))AddCharacterTile();
             // Hides every tile from the canvas but leaves PoppedOut set, so the ◉ button of each
             // tile shows them again.
@@ -789,7 +789,7 @@ namespace TestGirlTTS
             }
             // The status line sits at the bottom of the hub panel, below the tiles.
             GUI.Label(new Rect(panel.x+12,panel.yMax-34,panel.width-24,26),status,statusStyle);
-            DrawCanvasPopouts(p);
+            DrawCanvasPopouts(hubWidth);
         }
 
         private void DrawCanvasPopouts(float hubWidth)
